@@ -266,13 +266,13 @@ sealed partial class MainForm
         // Updates occupies the full middle+right work area. Showing an empty
         // companion activity column there created a confusing extra divider.
         activityPanel.Visible=page!="Updates";
-        // Scaled by DeviceDpi/96 because the width is set after auto-scaling: at 144 DPI, 258
+        // Scaled by Ui.ScreenDpi/96 because the width is set after auto-scaling: at 144 DPI, 258
         // becomes 387.
-        shell.ColumnStyles[2].Width=page=="Updates"?0F:258F*DeviceDpi/96F;
+        shell.ColumnStyles[2].Width=page=="Updates"?0F:258F*Ui.ScreenDpi/96F;
         if (page == "Updates")
         {
             var grouped=CreateLayout(1,2);var actions=new Panel{Dock=DockStyle.Fill,Margin=Padding.Empty}; grouped.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100F)); grouped.RowStyles.Add(new RowStyle(SizeType.Absolute,44F)); grouped.RowStyles.Add(new RowStyle(SizeType.Percent,100F));
-            scanButton.Dock=DockStyle.Right;scanButton.Width=160*DeviceDpi/96;scanButton.Margin=new Padding(0,0,0,8);actions.Controls.Add(scanButton);actions.Controls.Add(new Label{Text="Available updates",Dock=DockStyle.Left,Width=160,Font=new Font("Segoe UI",10F,FontStyle.Bold),TextAlign=ContentAlignment.MiddleLeft});grouped.Controls.Add(actions,0,0);grouped.Controls.Add(grid,0,1);referenceContent.Controls.Add(grouped);referenceRows.Add(grouped);FitGridColumnsToContent();
+            scanButton.Dock=DockStyle.Right;scanButton.Width=160*Ui.ScreenDpi/96;scanButton.Margin=new Padding(0,0,0,8);actions.Controls.Add(scanButton);actions.Controls.Add(new Label{Text="Available updates",Dock=DockStyle.Left,Width=160,Font=new Font("Segoe UI",10F,FontStyle.Bold),TextAlign=ContentAlignment.MiddleLeft});grouped.Controls.Add(actions,0,0);grouped.Controls.Add(grid,0,1);referenceContent.Controls.Add(grouped);referenceRows.Add(grouped);FitGridColumnsToContent();
         }
         else if (page == "History")
         {
@@ -419,7 +419,7 @@ sealed partial class MainForm
         activeProgress.FormClosed+=(_,_)=>{var closed=activeProgress;activeProgress=null;referenceContent.Controls.Remove(closed);closed.Dispose();ReleaseOperationMutex();foreach(var navigationButton in navigationButtons.Values)navigationButton.Enabled=true;allInOneButton.Visible=true;ShowReferencePage("Overview");if(!testMode){StartScan();MeasureTemporaryFiles();}};
         // Start is hidden as well as disabled, so there is no inactive button during the run.
         allInOneButton.Enabled=false;allInOneButton.Visible=false;foreach(var navigationButton in navigationButtons.Values)navigationButton.Enabled=false;referenceTitle.Text="Taking care of your PC";statusLabel.Text="Your selected tasks are running in this window.";
-        activityPanel.Visible=true;shell.ColumnStyles[2].Width=258F*DeviceDpi/96F;
+        activityPanel.Visible=true;shell.ColumnStyles[2].Width=258F*Ui.ScreenDpi/96F;
         referenceContent.Controls.Add(activeProgress);activeProgress.Show();
     }
     private void DetachSharedControls()

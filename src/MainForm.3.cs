@@ -25,7 +25,7 @@ sealed partial class MainForm
                     using var shell=new MainForm(false,true);
 
                     shell.Show();Application.DoEvents();
-                    results.Add("Runtime DPI: "+shell.DeviceDpi+"; client "+shell.ClientSize+"; content "+shell.referenceContent.Size);
+                    results.Add("Runtime DPI: "+Ui.ScreenDpi+"; client "+shell.ClientSize+"; content "+shell.referenceContent.Size);
                     Check(!Descendants(shell).OfType<Button>().Any(button=>button.Text=="Customize"),"Header has no duplicate Customize action");
                     shell.ShowReferencePage("Cleanup");Application.DoEvents();
                     CheckTaskAlignment(shell.referenceContent,Check,"Cleanup on first navigation at startup size");

@@ -360,7 +360,7 @@ namespace SmartUpdater
                 return;
             }
 
-            Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+            // net48 takes per-monitor DPI awareness from App.config (DpiAwareness), before any window.
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             winFormsInitialized = true;
@@ -814,7 +814,9 @@ namespace SmartUpdater
 
         private static void TestMaintenanceSafety(List<string> lines)
         {
-            string drive = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
+            // The separator keeps GetPathRoot from refusing an empty Windows folder, as Mono gives
+            // on Linux; the root of "C:\Windows\" is still "C:\".
+            string drive = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows) + Path.DirectorySeparatorChar);
             string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             string child = Path.Combine(local, "Temp");

@@ -12,6 +12,7 @@ using System.Security.Principal;
 using System.Text.Json;
 using System.Windows.Forms;
 using System.Threading.Tasks;
+using System.Text.RegularExpressions;
 
 namespace SmartUpdater
 {
@@ -53,15 +54,16 @@ namespace SmartUpdater
     {
         public static object Create(string progId)
         {
-            // GetTypeFromProgID returns null when the ProgID is not registered, which is turned
-            // into a descriptive exception here.
-            Type type = Type.GetTypeFromProgID(progId);
-            if (type == null)
+            // CreateObject is COM activation on Windows (under Mono it finds the class whose ProgId
+            // fits); an unknown ProgID is turned into a descriptive exception here.
+            object instance = null;
+            try { instance = Microsoft.VisualBasic.Interaction.CreateObject(progId); } catch { }
+            if (instance == null)
             {
                 throw new InvalidOperationException("COM object is not available: " + progId);
             }
 
-            return Activator.CreateInstance(type);
+            return instance;
         }
 
         public static bool IsAvailable(string progId)
@@ -69,7 +71,7 @@ namespace SmartUpdater
             // Any lookup failure counts as unavailable so the PC check can still log a result.
             try
             {
-                return Type.GetTypeFromProgID(progId) != null;
+                return Microsoft.VisualBasic.Interaction.CreateObject(progId) != null;
             }
             catch
             {
@@ -148,6 +150,214 @@ namespace SmartUpdater
 
             path = "";
             return false;
+        }
+    }
+
+    /// <summary>
+    /// Reads the table that "winget upgrade" prints. Rows are cut at the header's column starts,
+    /// so values keep their inner spaces.
+    /// </summary>
+    internal static class WingetTableParser
+    {
+        private static readonly Regex AnsiEscape = new Regex(@"\u001b\[[0-9;?]*[A-Za-z]");
+
+        public static List<UpdateItem> Parse(List<string> rows)
+        {
+            List<UpdateItem> items = new List<UpdateItem>();
+            // Column starts of the current table; -1 until a header has been seen, so progress
+            // lines printed before the table are skipped.
+            int idStart = -1, versionStart = -1, availableStart = -1, sourceStart = -1;
+            for (int i = 0; i < rows.Count; i += 1)
+            {
+                string line = AnsiEscape.Replace(rows[i] ?? "", "");
+                // winget redraws its progress spinner with carriage returns; only the text after
+                // the last one is on screen.
+                int carriageReturn = line.LastIndexOf('\r');
+                if (carriageReturn >= 0)
+                {
+                    line = line.Substring(carriageReturn + 1);
+                }
+
+                if (line.Trim().Length == 0 || line.Trim().Trim('-').Length == 0)
+                {
+                    continue;
+                }
+
+                if (IsHeader(line))
+                {
+                    idStart = ColumnStart(line, "Id");
+                    versionStart = ColumnStart(line, "Version");
+                    availableStart = ColumnStart(line, "Available");
+                    sourceStart = ColumnStart(line, "Source");
+                    continue;
+                }
+
+                // A summary line such as "2 upgrades available." closes the table.
+                if (idStart < 0 || Regex.IsMatch(line.Trim(), @"^\d+ (upgrades?|package\(s\)) "))
+                {
+                    idStart = -1;
+                    continue;
+                }
+
+                if (line.Length <= availableStart)
+                {
+                    continue;
+                }
+
+                UpdateItem item = new UpdateItem();
+                item.Kind = "App";
+                item.Name = Cut(line, 0, idStart);
+                item.Id = Cut(line, idStart, versionStart);
+                item.CurrentVersion = Cut(line, versionStart, availableStart);
+                item.AvailableVersion = Cut(line, availableStart, sourceStart);
+                item.Source = sourceStart < 0 ? "" : Cut(line, sourceStart, -1);
+                if (item.Source.Length == 0)
+                {
+                    item.Source = "winget";
+                }
+                if (item.Id.Length == 0 || item.AvailableVersion.Length == 0)
+                {
+                    continue;
+                }
+
+                // The ignore key carries the offered version, so ignoring it never hides a later
+                // one.
+                item.Key = "App|" + item.Id;
+                item.IgnoreKey = "App|" + item.Id + "|" + item.AvailableVersion;
+                item.Selected = true;
+                items.Add(item);
+            }
+
+            return items;
+        }
+
+        private static bool IsHeader(string line)
+        {
+            return line.StartsWith("Name", StringComparison.Ordinal)
+                && ColumnStart(line, "Id") > 0
+                && ColumnStart(line, "Version") > 0
+                && ColumnStart(line, "Available") > 0;
+        }
+
+        private static int ColumnStart(string header, string name)
+        {
+            Match match = Regex.Match(header, @"(?<=\s)" + name + @"(?=\s|$)");
+            return match.Success ? match.Index : -1;
+        }
+
+        /// <summary>
+        /// The text from start up to end (or the line's end when end is -1), trimmed.
+        /// </summary>
+        private static string Cut(string line, int start, int end)
+        {
+            if (start >= line.Length)
+            {
+                return "";
+            }
+            int stop = end < 0 || end > line.Length ? line.Length : end;
+            return line.Substring(start, Math.Max(0, stop - start)).Trim();
+        }
+    }
+
+    internal static class WingetScanner
+    {
+        /// <summary>
+        /// A missing or failing winget is logged and gives no apps, so the rest of the check goes
+        /// on.
+        /// </summary>
+        public static List<UpdateItem> Scan(Action<string> log)
+        {
+            string winget;
+            if (!Winget.TryFindWinget(out winget))
+            {
+                log("winget was not found. App updates were not checked.");
+                return new List<UpdateItem>();
+            }
+
+            log("Checking app updates with " + winget + "...");
+            List<string> output = new List<string>();
+            // Output and error lines arrive on pool threads, so the list is locked.
+            CommandResult result = CommandRunner.Run(winget, "upgrade --accept-source-agreements --disable-interactivity", delegate(string line)
+            {
+                lock (output)
+                {
+                    output.Add(line);
+                }
+            }, null);
+            if (result.ExitCode != 0)
+            {
+                foreach (string line in output)
+                {
+                    log(line);
+                }
+                log("winget upgrade listing failed with exit code " + result.ExitCode.ToString() + ". App updates were not checked.");
+                return new List<UpdateItem>();
+            }
+
+            List<UpdateItem> items = WingetTableParser.Parse(output);
+            log("winget found " + items.Count.ToString() + " app update(s).");
+            return items;
+        }
+    }
+
+    internal static class UpdateScanner
+    {
+        /// <summary>
+        /// Apps from winget, then Windows and driver updates from the Windows Update Agent. An
+        /// unavailable agent is logged, and the apps found are still returned.
+        /// </summary>
+        public static List<UpdateItem> ScanAll(Action<string> log)
+        {
+            List<UpdateItem> items = WingetScanner.Scan(log);
+            try
+            {
+                log("Checking Windows Update for Windows and driver updates...");
+                dynamic session = Com.Create("Microsoft.Update.Session");
+                dynamic searcher = session.CreateUpdateSearcher();
+                // The same criteria Installer repeats at install time.
+                dynamic search = searcher.Search("IsInstalled=0 and IsHidden=0");
+                int resultCode = Convert.ToInt32(search.ResultCode);
+                if (resultCode != 2)
+                {
+                    log("Windows Update could not fully complete the search: " + WindowsUpdateUtil.ResultCodeToText(resultCode) + ".");
+                }
+
+                dynamic updates = search.Updates;
+                int windowsCount = 0;
+                int driverCount = 0;
+                for (int i = 0; i < updates.Count; i++)
+                {
+                    dynamic update = updates.Item(i);
+                    UpdateItem item = new UpdateItem();
+                    item.Kind = WindowsUpdateUtil.IsDriver(update) ? "Driver" : "Windows";
+                    item.Name = Convert.ToString(update.Title);
+                    item.Id = Convert.ToString(update.Identity.UpdateID);
+                    item.CurrentVersion = "";
+                    item.AvailableVersion = Convert.ToString(update.Identity.RevisionNumber);
+                    item.Source = "Windows Update";
+                    // Installer.InstallWindowsUpdates rebuilds this key to match a selection.
+                    item.Key = item.Kind + "|" + item.Id + "|" + item.AvailableVersion;
+                    item.IgnoreKey = item.Key;
+                    item.Selected = true;
+                    items.Add(item);
+                    if (item.Kind == "Driver")
+                    {
+                        driverCount++;
+                    }
+                    else
+                    {
+                        windowsCount++;
+                    }
+                }
+
+                log("Windows Update found " + windowsCount.ToString() + " Windows update(s) and " + driverCount.ToString() + " driver update(s).");
+            }
+            catch (Exception ex)
+            {
+                log("Windows Update is unavailable: " + ex.Message);
+            }
+
+            return items;
         }
     }
 

@@ -133,7 +133,7 @@ internal sealed class ShellTaskRow : Panel
         // Layout can run from the base constructor before these fields are assigned, so every
         // field is checked first.
         if (Switch is null || Status is null || icon is null || title is null || detail is null) return;
-        float scale = DeviceDpi / 96F;
+        float scale = Ui.ScreenDpi / 96F;
         int S(int value) => (int)Math.Round(value * scale);
         // Below 680 logical pixels the title and detail stack into two lines; at 150% scale that
         // threshold is 1020 physical pixels.
@@ -209,7 +209,7 @@ internal sealed class ActivityRow : Control
     {
         // Ceiling rather than rounding, so the spacing never comes out a pixel short; at 125%
         // scale S(26) is 33.
-        int S(int value) => (int)Math.Ceiling(value * DeviceDpi / 96F);
+        int S(int value) => (int)Math.Ceiling(value * Ui.ScreenDpi / 96F);
         // Runs from the constructor and from size events; a missing entry leaves the layout alone.
         if (entry is null) return;
         int left = S(26);
@@ -237,7 +237,7 @@ internal sealed class ActivityRow : Control
     {
         base.OnPaint(e);
         e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        float scale = DeviceDpi / 96F;
+        float scale = Ui.ScreenDpi / 96F;
         // Truncates, unlike the layout helper, so marker and axis positions can differ by one
         // pixel from the text bounds.
         int S(int value) => (int)(value * scale);
@@ -251,5 +251,224 @@ internal sealed class ActivityRow : Control
         TextRenderer.DrawText(e.Graphics, entry.At.ToString("dd MMM, HH:mm"), dateFont, DateBounds, Color.FromArgb(100, 110, 120), TextFormatFlags.NoPadding);
         TextRenderer.DrawText(e.Graphics, entry.Title, textFont, TitleBounds, Color.FromArgb(18, 29, 38), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
         TextRenderer.DrawText(e.Graphics, entry.Detail, dateFont, DetailBounds, Color.FromArgb(100, 110, 120), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
+    }
+}
+
+/// <summary>
+/// The shared palette and drawing helpers: the dashboard's green and ink, and the warm card colours
+/// of the Lorletor Care windows.
+/// </summary>
+internal static class Ui
+{
+    public static readonly Color Ink = Color.FromArgb(18, 29, 38);
+    public static readonly Color MutedInk = Color.FromArgb(100, 110, 120);
+    public static readonly Color Panel = Color.FromArgb(255, 252, 244);
+    public static readonly Color PanelAlt = Color.FromArgb(250, 244, 231);
+    public static readonly Color Surface = Color.FromArgb(246, 241, 229);
+    public static readonly Color Border = Color.FromArgb(218, 226, 221);
+    public static readonly Color Accent = Color.FromArgb(46, 125, 84);
+    public static readonly Color AccentDark = Color.FromArgb(28, 85, 62);
+    public static readonly Color Glow = Color.FromArgb(163, 222, 120);
+    public static readonly Color HeaderGlassBase = Color.FromArgb(236, 245, 238);
+    public static readonly Color ButtonGo = Color.FromArgb(36, 103, 68);
+    public static readonly Color ButtonCream = Color.FromArgb(226, 203, 146);
+    public static readonly Color ButtonHoney = Color.FromArgb(218, 164, 62);
+    public static readonly Color ButtonLeaf = Color.FromArgb(67, 150, 83);
+    public static readonly Color ButtonCocoa = Color.FromArgb(118, 82, 54);
+    public static readonly Color Brown = Color.FromArgb(150, 101, 61);
+
+    /// <summary>
+    /// Mono's WinForms has no Control.DeviceDpi; the screen's DPI, read once, stands in for it.
+    /// </summary>
+    public static readonly int ScreenDpi = ReadScreenDpi();
+
+    private static int ReadScreenDpi()
+    {
+        try
+        {
+            using Graphics graphics = Graphics.FromHwnd(IntPtr.Zero);
+            return (int)Math.Round(graphics.DpiX);
+        }
+        catch
+        {
+            return 96;
+        }
+    }
+
+    public static void PrepareGraphics(Graphics graphics)
+    {
+        graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
+        graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+        graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
+    }
+
+    /// <summary>
+    /// A rectangle with quarter-circle corners; the radius is capped at half the shorter side.
+    /// </summary>
+    public static System.Drawing.Drawing2D.GraphicsPath RoundedRect(Rectangle bounds, int radius)
+    {
+        var path = new System.Drawing.Drawing2D.GraphicsPath();
+        int diameter = Math.Min(radius * 2, Math.Min(bounds.Width, bounds.Height));
+        if (diameter <= 0)
+        {
+            path.AddRectangle(bounds);
+            return path;
+        }
+
+        path.AddArc(bounds.Left, bounds.Top, diameter, diameter, 180, 90);
+        path.AddArc(bounds.Right - diameter, bounds.Top, diameter, diameter, 270, 90);
+        path.AddArc(bounds.Right - diameter, bounds.Bottom - diameter, diameter, diameter, 0, 90);
+        path.AddArc(bounds.Left, bounds.Bottom - diameter, diameter, diameter, 90, 90);
+        path.CloseFigure();
+        return path;
+    }
+
+    public static void StyleGrid(DataGridView grid)
+    {
+        grid.EnableHeadersVisualStyles = false;
+        grid.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
+        grid.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.None;
+        grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
+        grid.ColumnHeadersHeight = 36;
+        grid.RowTemplate.Height = 34;
+        grid.ColumnHeadersDefaultCellStyle.Font = new Font("Segoe UI", 9F, FontStyle.Bold);
+        grid.DefaultCellStyle.Font = new Font("Segoe UI", 9F);
+        grid.DefaultCellStyle.ForeColor = Ink;
+        grid.DefaultCellStyle.Padding = new Padding(4, 0, 4, 0);
+    }
+
+    /// <summary>Secondary action in the warm palette, such as "Safe Default".</summary>
+    public static void StyleFetchButton(Button button) => StyleButton(button, ButtonCream, Ink);
+
+    /// <summary>Neutral action, such as Cancel or Close.</summary>
+    public static void StyleSecondaryButton(Button button) => StyleButton(button, Color.White, AccentDark);
+
+    /// <summary>The window's main action, such as "Start Care".</summary>
+    public static void StyleUpdateButton(Button button) => StyleButton(button, ButtonGo, Color.White);
+
+    private static void StyleButton(Button button, Color back, Color fore)
+    {
+        button.FlatStyle = FlatStyle.Flat;
+        button.FlatAppearance.BorderColor = back == Color.White ? Border : back;
+        button.BackColor = back;
+        button.ForeColor = fore;
+        button.UseVisualStyleBackColor = false;
+        button.Font = new Font("Segoe UI", 9.5F, FontStyle.Bold);
+        button.Cursor = Cursors.Hand;
+    }
+}
+
+/// <summary>
+/// The read-only log text box of the dashboard and the work windows.
+/// </summary>
+internal sealed class LorletorLogBox : TextBox
+{
+}
+
+/// <summary>
+/// A PictureBox that scales its image with high-quality filtering, so the portrait stays sharp.
+/// </summary>
+internal sealed class SharpPictureBox : PictureBox
+{
+    protected override void OnPaint(PaintEventArgs pe)
+    {
+        Ui.PrepareGraphics(pe.Graphics);
+        base.OnPaint(pe);
+    }
+}
+
+/// <summary>
+/// The dark green header band of the work windows; its labels draw white over it.
+/// </summary>
+internal sealed class HeroPanel : Panel
+{
+    public HeroPanel()
+    {
+        DoubleBuffered = true;
+        BackColor = Ui.AccentDark;
+        ResizeRedraw = true;
+    }
+
+    protected override void OnPaintBackground(PaintEventArgs e)
+    {
+        if (Width <= 0 || Height <= 0) return;
+        using var brush = new System.Drawing.Drawing2D.LinearGradientBrush(ClientRectangle, Ui.AccentDark, Ui.Accent, System.Drawing.Drawing2D.LinearGradientMode.ForwardDiagonal);
+        e.Graphics.FillRectangle(brush, ClientRectangle);
+    }
+}
+
+/// <summary>
+/// A panel framed by a one-pixel rounded border in BorderColor.
+/// </summary>
+internal sealed class CardPanel : Panel
+{
+    private Color borderColor = Ui.Border;
+
+    public CardPanel()
+    {
+        DoubleBuffered = true;
+        ResizeRedraw = true;
+    }
+
+    public Color BorderColor
+    {
+        get => borderColor;
+        set
+        {
+            borderColor = value;
+            Invalidate();
+        }
+    }
+
+    protected override void OnPaintBackground(PaintEventArgs e)
+    {
+        Ui.PrepareGraphics(e.Graphics);
+        e.Graphics.Clear(Parent?.BackColor ?? Ui.Surface);
+        using var path = Ui.RoundedRect(new Rectangle(0, 0, Width - 1, Height - 1), 8);
+        using var brush = new SolidBrush(BackColor);
+        using var pen = new Pen(borderColor);
+        e.Graphics.FillPath(brush, path);
+        e.Graphics.DrawPath(pen, path);
+    }
+}
+
+/// <summary>
+/// A flat button drawn as a rounded pill in its BackColor; a disabled button turns grey.
+/// </summary>
+internal sealed class LorletorButton : Button
+{
+    public LorletorButton()
+    {
+        FlatStyle = FlatStyle.Flat;
+        FlatAppearance.BorderSize = 0;
+        Cursor = Cursors.Hand;
+        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+    }
+
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        Ui.PrepareGraphics(e.Graphics);
+        e.Graphics.Clear(Parent?.BackColor ?? Ui.Surface);
+        Color fill = Enabled ? BackColor : Color.FromArgb(214, 210, 200);
+        Color text = Enabled ? ForeColor : Color.FromArgb(130, 126, 118);
+        using (var path = Ui.RoundedRect(new Rectangle(0, 0, Width - 1, Height - 1), 8))
+        using (var brush = new SolidBrush(fill))
+        using (var pen = new Pen(Enabled ? FlatAppearance.BorderColor.IsEmpty ? fill : FlatAppearance.BorderColor : fill))
+        {
+            e.Graphics.FillPath(brush, path);
+            e.Graphics.DrawPath(pen, path);
+        }
+        TextRenderer.DrawText(e.Graphics, Text, Font, ClientRectangle, text, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+        if (Focused && ShowFocusCues)
+        {
+            ControlPaint.DrawFocusRectangle(e.Graphics, Rectangle.Inflate(ClientRectangle, -4, -4));
+        }
+    }
+
+    protected override void OnEnabledChanged(EventArgs e)
+    {
+        Invalidate();
+        base.OnEnabledChanged(e);
     }
 }
