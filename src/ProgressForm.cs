@@ -187,7 +187,7 @@ internal sealed class ProgressForm : WorkForm
         if (outcome.Care is not null) done.Add("Lorletor Care freed " + MaintenanceFormatter.FormatBytes(outcome.Care.BytesFreed) + " (" + outcome.Care.FilesDeleted + " file(s) deleted).");
         if (outcome.Error is not null) problems.Add("PC Care stopped: " + outcome.Error);
         if (outcome.RebootRequired) done.Add("Restart your PC to finish installing updates.");
-        else if (outcome.RestartRecommended) done.Add("A restart is recommended before trying again.");
+        else if (outcome.RestartRecommended) done.Add("A restart is recommended.");
 
         success = !outcome.Canceled && problems.Count == 0;
         details = string.Join(Environment.NewLine, problems.Concat(done));
@@ -213,7 +213,7 @@ internal sealed class ProgressForm : WorkForm
             UpdatesOk = false,
             AppFailed = true,
             WindowsUpdateFailed = true,
-            WindowsUpdateFailureSummary = "Example Windows Update failed during install with " + WindowsUpdateUtil.HResultToText(unchecked((int)0x80073712)) + ".",
+            WindowsUpdateFailureSummary = "Example Windows Update failed during install with " + WindowsUpdateUtil.HResultToText(unchecked((int)0x80073712)),
             RestartRecommended = true,
             RepairReason = "Windows Update returned a repairable error."
         };

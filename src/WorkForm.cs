@@ -225,6 +225,9 @@ internal abstract class WorkForm : Form
         PercentBar.Visible = false;
         StageLabel.Text = outcome;
         DetailLabel.Text = details;
+        // The card grows to show every line of the details, up to half the window.
+        int detailHeight = TextRenderer.MeasureText(details, DetailLabel.Font, new Size(Math.Max(1, DetailLabel.Width), int.MaxValue), TextFormatFlags.WordBreak).Height;
+        Root.RowStyles[1].Height = Math.Max(124, Math.Min(detailHeight + 100, Root.Height / 2));
         StopButton.Visible = false;
         CloseButton.Visible = true;
         Log(outcome + (details.Length > 0 ? " " + details.Replace(Environment.NewLine, " ") : ""));
