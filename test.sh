@@ -14,4 +14,4 @@ mkdir -p "$box/home" "$box/data" "$box/config" "$box/tmp" "$box/Windows" "$box/b
 export HOME="$box/home" XDG_DATA_HOME="$box/data" XDG_CONFIG_HOME="$box/config" SANDBOXES="$box/boxes"
 export TMPDIR="$box/tmp" TEMP="$box/tmp" TMP="$box/tmp" PATH="$root/stubs:$PATH" MONO_IOMAP=all
 cd "$box/Windows"
-xvfb-run -a -s "-screen 0 1600x1000x24" mono "$runner" "$root/tests/SmartUpdater.Tests/bin/Debug/net48/SmartUpdater.Tests.dll" "$@"
+xvfb-run -a -s "-screen 0 1600x1000x24" mono "$runner" "$root/tests/SmartUpdater.Tests/bin/Debug/net48/SmartUpdater.Tests.dll" -noshadow "$@"

@@ -247,7 +247,7 @@ internal sealed class ProgressForm : WorkForm
         Application.DoEvents();
         check(view.BusyBar.Visible && view.BusyBar.Running && !view.PercentBar.Visible && view.DetailLabel.Text == "2 of 4 done", "Unknown progress shows the moving bar");
         Rectangle client = view.Root.ClientRectangle;
-        check(view.Root.Controls.Cast<Control>().All(part => client.Contains(part.Bounds)) && view.LogBox.Height >= 60 && view.Actions.Controls.Cast<Control>().All(button => view.Actions.ClientRectangle.Contains(button.Bounds)), "Progress view fits at its minimum size");
+        check(view.Root.Controls.Cast<Control>().All(part => client.Contains(part.Bounds)) && view.LogBox.Height >= 60 && view.Actions.Controls.Cast<Control>().Where(button => button.Visible).All(button => view.Actions.ClientRectangle.Contains(button.Bounds)), "Progress view fits at its minimum size");
         view.Close();
     }
 }

@@ -152,13 +152,16 @@ internal abstract class WorkForm : Form
         Log("Cancel requested. Stopping after the current step...");
     }
 
+    /// <summary>
+    /// Queues the action to the UI thread, from any thread; it is dropped once the window is gone.
+    /// </summary>
     protected void PostToUi(Action action)
     {
         if (IsDisposed || !IsHandleCreated) return;
         try
         {
-            if (InvokeRequired) BeginInvoke(action);
-            else action();
+            // A line can still arrive from a process the work stopped after the window closed.
+            BeginInvoke((Action)(() => { if (!IsDisposed) action(); }));
         }
         catch (ObjectDisposedException)
         {

@@ -76,6 +76,20 @@ internal sealed class Sandbox
         finally { if (!process.HasExited) process.Kill(); process.WaitForExit(); }
     }
 
+    /// <summary>
+    /// Runs a mode that stops at a message box and answers it with Enter (xdotool, on the Xvfb
+    /// display), returning the exit code.
+    /// </summary>
+    public int RunAnswering(params string[] args)
+    {
+        using Process process = Start(args);
+        for (int second = 0; second < 60 && !process.WaitForExit(1000); second++)
+            Process.Start(new ProcessStartInfo("xdotool", "key Return") { UseShellExecute = false })!.WaitForExit();
+        if (!process.HasExited) process.Kill();
+        process.WaitForExit();
+        return process.ExitCode;
+    }
+
     /// <summary>Points this process's home, data, config and TEMP/TMP folders at the sandbox.</summary>
     public Sandbox Enter()
     {
@@ -105,8 +119,12 @@ internal sealed class Sandbox
     public static T Field<T>(object target, string name) =>
         (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(target)!;
 
+    public static void SetField(object target, string name, object? value) =>
+        target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(target, value);
+
+    /// <summary>Calls a private method of a window (or, given a Type, a static one).</summary>
     public static object? Call(object target, string name, params object?[] args) =>
-        target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(target, args);
+        (target as Type ?? target.GetType()).GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(target is Type ? null : target, args);
 
     /// <summary>Writes a file and dates it back, so the cleanup rules see it as old.</summary>
     public static string OldFile(string folder, string name, int daysOld)
