@@ -53,7 +53,12 @@ internal sealed class LorletorCareForm : WorkForm
             try
             {
                 MaintenanceSummary summary = LorletorCareRunner.Run(chosen, Log, ShowStage, ShowProgress, cancel);
-                PostToUi(() => ShowOutcome("Lorletor Care completed", Totals(chosen, summary)));
+                PostToUi(() =>
+                {
+                    // The report's path arrives with the log lines.
+                    FlushLog();
+                    ShowOutcome("Lorletor Care completed", Totals(chosen, summary));
+                });
             }
             catch (OperationCanceledException)
             {

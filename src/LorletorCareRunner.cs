@@ -257,8 +257,10 @@ internal static class LorletorCareRunner
         {
             string full = MaintenanceCleaner.NormalizePath(paths[i]);
             if (full.Length == 0) continue;
-            if (seen.ContainsKey(full)) continue;
-            seen[full] = true;
+            // The temp path ends in a separator and TEMP does not; both name one folder.
+            string key = full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            if (seen.ContainsKey(key)) continue;
+            seen[key] = true;
             result.Add(full);
         }
         return result;

@@ -23,6 +23,7 @@ internal abstract class WorkForm : Form
     protected readonly TableLayoutPanel Root;
     private OperationCancel? cancel;
     private string? logFile;
+    private readonly Queue<(DateTime At, string Message)> pendingLines = new Queue<(DateTime At, string Message)>();
 
     /// <summary>True while the worker thread runs.</summary>
     public bool IsRunning { get; private set; }
@@ -89,7 +90,7 @@ internal abstract class WorkForm : Form
         CloseButton.Visible = false;
         CloseButton.Click += (_, _) => Close();
         StopButton = AddAction("Cancel", Ui.StyleSecondaryButton);
-        StopButton.Enabled = false;
+        StopButton.Visible = false;
         StopButton.Click += (_, _) => RequestCancel();
 
         // Closing while the work runs asks it to stop instead; the window stays until it has.
@@ -148,7 +149,7 @@ internal abstract class WorkForm : Form
     {
         if (!IsRunning || cancel is null || cancel.IsCancellationRequested) return;
         cancel.Request();
-        StopButton.Enabled = false;
+        StopButton.Visible = false;
         Log("Cancel requested. Stopping after the current step...");
     }
 
@@ -172,21 +173,41 @@ internal abstract class WorkForm : Form
     }
 
     /// <summary>
-    /// May be called from any thread.
+    /// May be called from any thread. The line is written to the log file at once and queued for
+    /// the window, so the lines keep their order whichever thread wrote them.
     /// </summary>
     protected void Log(string message)
     {
-        PostToUi(() =>
+        lock (pendingLines)
         {
-            LogBox.AppendText("[" + DateTime.Now.ToString("HH:mm:ss") + "] " + message + Environment.NewLine);
+            DateTime at = DateTime.Now;
+            pendingLines.Enqueue((at, message));
             if (logFile is not null)
             {
-                try { File.AppendAllText(logFile, "[" + DateTime.Now.ToString("s") + "] " + message + Environment.NewLine, Encoding.UTF8); }
+                try { File.AppendAllText(logFile, "[" + at.ToString("s") + "] " + message + Environment.NewLine, Encoding.UTF8); }
                 catch (IOException) { }
                 catch (UnauthorizedAccessException) { }
             }
-            OnLogLine(message);
-        });
+        }
+        PostToUi(FlushLog);
+    }
+
+    /// <summary>
+    /// Shows the queued log lines in order. Runs on the UI thread.
+    /// </summary>
+    protected void FlushLog()
+    {
+        while (true)
+        {
+            (DateTime At, string Message) line;
+            lock (pendingLines)
+            {
+                if (pendingLines.Count == 0) return;
+                line = pendingLines.Dequeue();
+            }
+            LogBox.AppendText("[" + line.At.ToString("HH:mm:ss") + "] " + line.Message + Environment.NewLine);
+            OnLogLine(line.Message);
+        }
     }
 
     protected virtual void OnLogLine(string message)
@@ -195,7 +216,7 @@ internal abstract class WorkForm : Form
 
     protected void ShowStage(string text)
     {
-        PostToUi(() => StageLabel.Text = text);
+        PostToUi(() => { if (!IsFinished) StageLabel.Text = text; });
     }
 
     /// <summary>
@@ -205,6 +226,8 @@ internal abstract class WorkForm : Form
     {
         PostToUi(() =>
         {
+            // A report that arrives after the outcome is shown changes nothing.
+            if (IsFinished) return;
             if (info.CurrentAction.Length > 0) StageLabel.Text = info.CurrentAction;
             DetailLabel.Text = info.TotalItems > 0 ? info.CompletedItems + " of " + info.TotalItems + " done" : "";
             bool known = info.PercentComplete >= 0;
@@ -221,6 +244,7 @@ internal abstract class WorkForm : Form
     /// </summary>
     protected void ShowOutcome(string outcome, string details)
     {
+        FlushLog();
         IsRunning = false;
         IsFinished = true;
         BusyBar.Running = false;
