@@ -33,6 +33,8 @@ public class DashboardTests
         var box = new Sandbox("dashboard-scan").Enter();
         using MainForm shell = OpenDashboard();
         Assert.Equal(5, Rows(shell).Count);
+        Sandbox.Call(shell, "ShowReferencePage", "History");
+        Assert.Contains("winget found 2 app update(s).", Sandbox.Field<LorletorLogBox>(shell, "logBox").Text);
 
         Card(shell, "appsCard").Checked = false;
         Card(shell, "driversCard").Checked = false;
@@ -138,7 +140,7 @@ public class DashboardTests
     }
 
     [Fact]
-    public void ProgressAndShellChecksOfTheUiTestPass()
+    public void UiTestChecksPastMonosLayoutStopPass()
     {
         new Sandbox("ui-checks").Enter();
         var passed = new List<string>();
@@ -148,8 +150,12 @@ public class DashboardTests
             passed.Add(description);
         }
 
+        // The checks --ui-test runs after the shell's layout checks, which stop under Mono.
+        Sandbox.Call(typeof(MainForm), "TestBrandAssets", (Action<bool, string>)Check);
         ProgressForm.TestProgressView(Check);
         Sandbox.Call(typeof(MainForm), "TestCompletionShell", (Action<bool, string>)Check);
+        Sandbox.Call(typeof(MainForm), "TestUpdateOutcomes", (Action<bool, string>)Check);
+        Assert.Contains("Window icon loads from the embedded Lorletor asset", passed);
         Assert.Contains("Shell reflects actual outcome: cancel", passed);
     }
 }

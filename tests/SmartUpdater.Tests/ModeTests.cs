@@ -132,9 +132,19 @@ public class ModeTests
         Assert.Contains("PASS: Start plan contains only selected update rows", lines);
         // Mono's ClientSize keeps the width under a visible vertical scroll bar, so the task rows
         // reach under it and the first check of that fails there; the checks after it ran in
-        // ProgressAndShellChecksOfTheUiTestPass.
+        // DashboardTests.UiTestChecksPastMonosLayoutStopPass.
         Assert.Equal(1, exitCode);
         Assert.StartsWith("FAIL: System.InvalidOperationException: Task list never needs horizontal scrolling", lines.Single(line => line.StartsWith("FAIL:")));
+    }
+
+    [Fact]
+    public void SelfUpdateHelperModesRefuseOutsideTheirSetup()
+    {
+        var box = new Sandbox("self-update-helpers");
+        // Running as root counts as elevated, which the helper refuses before anything else.
+        Assert.Equal(1, box.Run("--apply-self-update", "app.exe", "1", "0"));
+        Assert.EndsWith("Self-updates cannot run elevated.", File.ReadAllText(Path.Combine(box.Logs, "self-update.log")).Trim());
+        Assert.Equal(9, box.Run("--self-update-roundtrip-fixture", "release.json", "app.exe"));
     }
 
     [Fact]

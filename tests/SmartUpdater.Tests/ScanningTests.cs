@@ -1,6 +1,6 @@
 namespace SmartUpdater.Tests;
 
-public class WingetTableParserTests
+public class ScanningTests
 {
     private static string Row(params string[] cells) => cells[0].PadRight(24) + cells[1].PadRight(22) + cells[2].PadRight(10) + cells[3].PadRight(11) + (cells.Length > 4 ? cells[4] : "");
 
@@ -30,5 +30,25 @@ public class WingetTableParserTests
         // Without a Source column the source is winget.
         UpdateItem noSource = Assert.Single(WingetTableParser.Parse(new List<string> { Row("Name", "Id", "Version", "Available"), new string('-', 60), Row("Old App", "Old.App", "3.0", "3.1") }));
         Assert.Equal(("Old.App", "3.1", "winget"), (noSource.Id, noSource.AvailableVersion, noSource.Source));
+    }
+
+    [Fact]
+    public void AMissingWingetIsReportedAndTheWindowsUpdatesAreStillFound()
+    {
+        new Sandbox("no-winget").Enter();
+        string path = Environment.GetEnvironmentVariable("PATH")!;
+        var log = new List<string>();
+        try
+        {
+            Environment.SetEnvironmentVariable("PATH", string.Join(":", path.Split(':').Where(folder => !File.Exists(Path.Combine(folder, "winget.exe")))));
+            List<UpdateItem> items = UpdateScanner.ScanAll(log.Add);
+            Assert.Equal(new[] { "Windows", "Driver", "Windows" }, items.Select(item => item.Kind));
+            Assert.Equal("Windows|3f6a2c1e-8b4d-4e2a-9c7f-1d2e3a4b5c6d|200", items[0].Key);
+            Assert.Equal("winget was not found. App updates were not checked.", log[0]);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
     }
 }
