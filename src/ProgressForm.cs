@@ -180,7 +180,7 @@ internal sealed class ProgressForm : WorkForm
         if (outcome.WindowsUpdateFailed)
         {
             problems.Add("Windows Update failed" + (outcome.Retried ? " again after the repair" : "") + ": " + outcome.WindowsUpdateFailureSummary);
-            if (outcome.RepairReason.Length > 0 && !outcome.Retried) problems.Add("Windows Update repair is recommended. " + outcome.RepairReason);
+            if (outcome.RepairReason.Length > 0 && !outcome.Retried) problems.Add(outcome.RepairReason);
         }
         if (outcome.UpdatesRan && !outcome.UpdatesOk && problems.Count == 0) problems.Add("Some selected updates could not be installed.");
         if (outcome.UpdatesRan && outcome.UpdatesOk) done.Add(updateCount + " selected update(s) installed" + (outcome.Retried ? " after repairing Windows Update." : "."));
@@ -215,7 +215,7 @@ internal sealed class ProgressForm : WorkForm
             WindowsUpdateFailed = true,
             WindowsUpdateFailureSummary = "Example Windows Update failed during install with " + WindowsUpdateUtil.HResultToText(unchecked((int)0x80073712)),
             RestartRecommended = true,
-            RepairReason = "Windows Update returned a repairable error."
+            RepairReason = "Windows Update repair is recommended before retrying."
         };
     }
 
