@@ -25,7 +25,7 @@ public class ProgressPlanTests
 
         Assert.False(success);
         Assert.Contains("Windows Update failed: 2025-05 Servicing Stack Update", message);
-        Assert.Contains("Windows Update repair is recommended.", message);
+        Assert.Contains("Windows Update repair is recommended before retrying.", message);
         Assert.DoesNotContain(log, line => line.Contains("DISM"));
         Assert.Equal("0", box.State("windows-updates.tsv")[2].Split('\t')[4]);
     }
