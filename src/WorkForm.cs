@@ -10,8 +10,6 @@ namespace SmartUpdater;
 internal abstract class WorkForm : Form
 {
     protected readonly HeroPanel Hero;
-    protected readonly Label TitleLabel;
-    protected readonly Label SubtitleLabel;
     protected readonly Label StageLabel;
     protected readonly Label DetailLabel;
     protected readonly ProgressBar PercentBar;
@@ -55,10 +53,8 @@ internal abstract class WorkForm : Form
         Hero = new HeroPanel { Dock = DockStyle.Fill, Margin = Padding.Empty };
         Root.Controls.Add(Hero, 0, 0);
         Hero.Controls.Add(new SharpPictureBox { Image = BrandImage.Get(), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Transparent, Location = new Point(24, 18), Size = new Size(68, 68) });
-        TitleLabel = new Label { Text = title, AutoSize = true, Location = new Point(108, 20), ForeColor = Color.White, BackColor = Color.Transparent, Font = new Font("Segoe UI Semibold", 18F, FontStyle.Bold) };
-        Hero.Controls.Add(TitleLabel);
-        SubtitleLabel = new Label { Text = subtitle, AutoSize = false, AutoEllipsis = true, Location = new Point(111, 62), Size = new Size(640, 24), Anchor = AnchorStyles.Left | AnchorStyles.Top | AnchorStyles.Right, ForeColor = Color.FromArgb(235, 246, 206), BackColor = Color.Transparent, Font = new Font("Segoe UI", 10F) };
-        Hero.Controls.Add(SubtitleLabel);
+        Hero.Controls.Add(new Label { Text = title, AutoSize = true, Location = new Point(108, 20), ForeColor = Color.White, BackColor = Color.Transparent, Font = new Font("Segoe UI Semibold", 18F, FontStyle.Bold) });
+        Hero.Controls.Add(new Label { Text = subtitle, AutoSize = false, AutoEllipsis = true, Location = new Point(111, 62), Size = new Size(640, 24), Anchor = AnchorStyles.Left | AnchorStyles.Top | AnchorStyles.Right, ForeColor = Color.FromArgb(235, 246, 206), BackColor = Color.Transparent, Font = new Font("Segoe UI", 10F) });
 
         var status = new CardPanel { Dock = DockStyle.Fill, Margin = new Padding(22, 14, 22, 8), Padding = new Padding(16, 10, 16, 10), BackColor = Ui.Panel };
         Root.Controls.Add(status, 0, 1);
@@ -123,7 +119,7 @@ internal abstract class WorkForm : Form
     /// <summary>
     /// Runs the work on one worker thread (STA, for the Windows Update objects). The work gets the
     /// cancel state the Cancel button sets; it reports back through Log, ShowStage and
-    /// ShowProgress, and ends by calling Finish.
+    /// ShowProgress, and ends by posting ShowOutcome.
     /// </summary>
     protected void StartWork(Action<OperationCancel> work)
     {
