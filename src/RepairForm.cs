@@ -32,10 +32,9 @@ internal sealed class RepairForm : WorkForm
         KeepLogIn("repair-");
         Load += (_, _) => StartWork(cancel =>
         {
-            RepairResult result = new RepairResult();
             try
             {
-                result = RunRepair(Log, ShowProgress, cancel);
+                RepairResult result = RunRepair(Log, ShowProgress, cancel);
                 PostToUi(() => ShowOutcome(result.Succeeded ? "Windows Update repair completed" : "Windows Update repair needs attention", result.Describe()));
             }
             catch (OperationCanceledException)
@@ -43,7 +42,7 @@ internal sealed class RepairForm : WorkForm
                 PostToUi(() =>
                 {
                     WasCanceled = true;
-                    ShowOutcome("Windows Update repair canceled", result.Describe());
+                    ShowOutcome("Windows Update repair canceled", "The log shows the steps that finished before the cancel.");
                 });
             }
         });

@@ -5,17 +5,21 @@ using System.Runtime.InteropServices;
 
 namespace WindowsUpdateAgent
 {
-    [ComVisible(true)]
-    public sealed class UpdateDownloader
+    /// <summary>The update list a downloader or installer works on.</summary>
+    public abstract class UpdateOperation
     {
-        private UpdateColl updates = new UpdateColl();
+        protected UpdateColl updates = new UpdateColl();
 
         public UpdateColl Updates
         {
             get { return updates; }
             set { updates = value ?? throw new ArgumentNullException("value"); }
         }
+    }
 
+    [ComVisible(true)]
+    public sealed class UpdateDownloader : UpdateOperation
+    {
         public UpdateJob BeginDownload(object onProgressChanged, object onCompleted, object state)
         {
             return new UpdateJob(this, updates, DownloadOne, onProgressChanged, onCompleted, state);
@@ -33,16 +37,8 @@ namespace WindowsUpdateAgent
     }
 
     [ComVisible(true)]
-    public sealed class UpdateInstaller
+    public sealed class UpdateInstaller : UpdateOperation
     {
-        private UpdateColl updates = new UpdateColl();
-
-        public UpdateColl Updates
-        {
-            get { return updates; }
-            set { updates = value ?? throw new ArgumentNullException("value"); }
-        }
-
         public UpdateJob BeginInstall(object onProgressChanged, object onCompleted, object state)
         {
             return new UpdateJob(this, updates, InstallOne, onProgressChanged, onCompleted, state);
