@@ -60,7 +60,8 @@ internal static class BrandImage
 
         // If both sources fail, the app icon is used. The result is cached, so they are not
         // retried.
-        cached = AppIcons.Get().ToBitmap();
+        using Icon icon = AppIcons.Get();
+        cached = icon.ToBitmap();
         return cached;
     }
 }

@@ -180,6 +180,10 @@ sealed partial class MainForm
             {
                 grid.Dispose();
             }
+            if (scanButton.Parent is null)
+            {
+                scanButton.Dispose();
+            }
             if (logBox.Parent is null)
             {
                 logBox.Dispose();

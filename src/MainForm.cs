@@ -309,7 +309,7 @@ sealed partial class MainForm : Form
         var previousSelection = new Dictionary<string, bool>();
         foreach (UpdateItem previous in allFetchedItems)
         {
-            previousSelection[previous.IgnoreKey] = previous.Selected;
+            previousSelection[previous.IgnoreKey ?? ""] = previous.Selected;
         }
 
         scanHadWarnings = false;
@@ -348,7 +348,7 @@ sealed partial class MainForm : Form
                     {
                         // Items seen before keep their earlier choice; unseen items default to
                         // selected.
-                        item.Selected = !previousSelection.TryGetValue(item.IgnoreKey, out bool wasSelected) || wasSelected;
+                        item.Selected = !previousSelection.TryGetValue(item.IgnoreKey ?? "", out bool wasSelected) || wasSelected;
                     }
                     PopulateGrid(items);
                     SetBusy(false, BuildFetchedStatus(currentItems.Count, ignoredVersionsHidden));

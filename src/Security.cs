@@ -9,7 +9,7 @@ internal static class Security
     /// </summary>
     public static bool IsAdministrator()
     {
-        WindowsIdentity identity = WindowsIdentity.GetCurrent();
+        using WindowsIdentity identity = WindowsIdentity.GetCurrent();
         WindowsPrincipal principal = new WindowsPrincipal(identity);
         return principal.IsInRole(WindowsBuiltInRole.Administrator);
     }
