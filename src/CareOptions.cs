@@ -489,16 +489,16 @@ namespace SmartUpdater
                 ApplyOptions(CareOptions.Default());
                 UpdateStartButton();
             };
-            Ui.StyleFetchButton(recommendedButton);
+            Ui.StyleWarmButton(recommendedButton);
             actions.Controls.Add(recommendedButton, 0, 0);
 
-            Label note2 = new Label();
-            note2.Text = "Cookies and Recycle Bin are off unless you choose them.";
-            note2.Dock = DockStyle.Fill;
-            note2.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
-            note2.ForeColor = Ui.MutedInk;
-            note2.Font = new System.Drawing.Font("Segoe UI", 9F);
-            actions.Controls.Add(note2, 1, 0);
+            Label noteLabel = new Label();
+            noteLabel.Text = "Cookies and Recycle Bin are off unless you choose them.";
+            noteLabel.Dock = DockStyle.Fill;
+            noteLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+            noteLabel.ForeColor = Ui.MutedInk;
+            noteLabel.Font = new System.Drawing.Font("Segoe UI", 9F);
+            actions.Controls.Add(noteLabel, 1, 0);
 
             Button cancel = new LorletorButton();
             cancel.Text = "Cancel";
@@ -517,7 +517,7 @@ namespace SmartUpdater
             startButton.Dock = DockStyle.Fill;
             startButton.Margin = new System.Windows.Forms.Padding(0);
             startButton.Click += StartButtonClick;
-            Ui.StyleUpdateButton(startButton);
+            Ui.StylePrimaryButton(startButton);
             actions.Controls.Add(startButton, 3, 0);
 
             // Every toggle must be wired, otherwise changing it would leave the Start button's

@@ -14,9 +14,9 @@ internal sealed class LorletorCareForm : WorkForm
     public LorletorCareForm(CareOptions options) : base("Lorletor Care", "Cleans only the tasks you selected and writes a report of what it did.")
     {
         KeepLogIn("lorletor-care-run-");
-        startButton = AddAction("Start", Ui.StyleUpdateButton);
+        startButton = AddAction("Start", Ui.StylePrimaryButton);
         startButton.Click += (_, _) => StartCare();
-        chooseButton = AddAction("Choose tasks...", Ui.StyleFetchButton);
+        chooseButton = AddAction("Choose tasks...", Ui.StyleWarmButton);
         chooseButton.Click += (_, _) => ChooseTasks();
         AcceptButton = startButton;
         SetOptions(options ?? CareOptions.Default());

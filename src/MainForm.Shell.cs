@@ -24,7 +24,7 @@ sealed partial class MainForm
         Font = new Font("Segoe UI", 9.5F); BackColor = Color.White; ForeColor = ShellInk;
         StartPosition = FormStartPosition.CenterScreen; MinimumSize = new Size(1080, 620); ClientSize = new Size(1520, 680);
         // Portrait and ignore store come before the cards and layout that use them.
-        emptyStateImage = LoadPortrait(); ignoreStore = new IgnoreStore();
+        portraitImage = LoadPortrait(); ignoreStore = new IgnoreStore();
         actionToolTip = new ToolTip { InitialDelay = 450, ReshowDelay = 100, AutoPopDelay = 12000, ShowAlways = true };
         sessionLog = Path.Combine(Paths.LogDirectory, "dashboard-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".log");
         // Each Option call registers its card under a key; that key is both the preferences.json
@@ -55,13 +55,13 @@ sealed partial class MainForm
         var brand = CreateLayout(2, 1); brand.Dock = DockStyle.Top; brand.Height = 94;
         brand.Padding = new Padding(16, 18, 6, 12);
         brand.BackColor = navigation.BackColor; brand.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 52F)); brand.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F)); brand.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
-        brand.Controls.Add(new SharpPictureBox { Image = emptyStateImage, SizeMode = PictureBoxSizeMode.Zoom, Dock = DockStyle.Fill, Margin = new Padding(0, 0, 7, 0) }, 0, 0);
+        brand.Controls.Add(new SharpPictureBox { Image = portraitImage, SizeMode = PictureBoxSizeMode.Zoom, Dock = DockStyle.Fill, Margin = new Padding(0, 0, 7, 0) }, 0, 0);
         brand.Controls.Add(new Label { Text = "Lorletor's\nPC Care Suite", Dock = DockStyle.Fill, Font = new Font("Segoe UI", 11F, FontStyle.Bold), ForeColor = ShellGreen, TextAlign = ContentAlignment.MiddleLeft, Margin = Padding.Empty }, 1, 0);
         var navList = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(10, 0, 10, 10), BackColor = navigation.BackColor };
         foreach ((string page, string glyph) in new[] { ("Overview", "\uE80F"), ("Updates", "\uE895"), ("Cleanup", "\uE74D"), ("Security", "\uEA18"), ("History", "\uE81C"), ("Settings", "\uE713") })
         {
             var button = new ShellNavButton(glyph) { Text = page, Size = new Size(200, 42), Margin = new Padding(0, 0, 0, 3), AccessibleName = page };
-            button.Click += (_, _) => ShowReferencePage(page);
+            button.Click += (_, _) => ShowPage(page);
             navigationButtons.Add(page, button); navList.Controls.Add(button);
         }
         navigation.Controls.Add(navList); navigation.Controls.Add(brand);
@@ -84,13 +84,13 @@ sealed partial class MainForm
         headings.RowStyles.Add(new RowStyle(SizeType.Percent,62F)); headings.RowStyles.Add(new RowStyle(SizeType.Percent,38F));
         headings.Padding=new Padding(0,0,12,12);
         heading.Controls.Add(headings,1,0);
-        referenceTitle = new Label { Text = "Let's check your PC", Font = new Font("Segoe UI", 21F, FontStyle.Bold), Dock = DockStyle.Fill, Margin = Padding.Empty, TextAlign = ContentAlignment.MiddleLeft };
-        headings.Controls.Add(referenceTitle, 0, 0);
+        pageTitle = new Label { Text = "Let's check your PC", Font = new Font("Segoe UI", 21F, FontStyle.Bold), Dock = DockStyle.Fill, Margin = Padding.Empty, TextAlign = ContentAlignment.MiddleLeft };
+        headings.Controls.Add(pageTitle, 0, 0);
         statusLabel = new Label { Text = "Keep your PC secure, up to date, and running smoothly.", Dock = DockStyle.Fill, Margin = Padding.Empty, ForeColor = ShellMuted, AutoEllipsis = true }; headings.Controls.Add(statusLabel, 0, 1);
         // The title row grows to the wrapped title height plus 8 (at least 44), and the heading
         // band to that row plus 52 (at least 108).
-        Action fitHeading = () => { int available=Math.Max(80,headings.ClientSize.Width-headings.Padding.Horizontal); int exact=TextRenderer.MeasureText(referenceTitle.Text,referenceTitle.Font,new Size(available,int.MaxValue),TextFormatFlags.WordBreak|TextFormatFlags.NoPadding).Height; int rowHeight=Math.Max(44,exact+8); headings.RowStyles[0].SizeType=SizeType.Absolute; headings.RowStyles[0].Height=rowHeight; center.RowStyles[0].Height=Math.Max(108,rowHeight+52); };
-        headings.SizeChanged += (_,_)=>fitHeading(); referenceTitle.TextChanged += (_,_)=>fitHeading();
+        Action fitHeading = () => { int available=Math.Max(80,headings.ClientSize.Width-headings.Padding.Horizontal); int exact=TextRenderer.MeasureText(pageTitle.Text,pageTitle.Font,new Size(available,int.MaxValue),TextFormatFlags.WordBreak|TextFormatFlags.NoPadding).Height; int rowHeight=Math.Max(44,exact+8); headings.RowStyles[0].SizeType=SizeType.Absolute; headings.RowStyles[0].Height=rowHeight; center.RowStyles[0].Height=Math.Max(108,rowHeight+52); };
+        headings.SizeChanged += (_,_)=>fitHeading(); pageTitle.TextChanged += (_,_)=>fitHeading();
         var rightActions = CreateLayout(1, 2); rightActions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F)); rightActions.RowStyles.Add(new RowStyle(SizeType.Absolute, 40F)); rightActions.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
         heading.Controls.Add(rightActions, 2, 0);
         allInOneButton = ShellButton("Start PC Care", true); allInOneButton.Click += AllInOneButtonClick; allInOneButton.Margin = new Padding(0, 0, 0, 5); rightActions.Controls.Add(allInOneButton, 0, 0);
@@ -106,8 +106,8 @@ sealed partial class MainForm
         updateMetric = AddMetric(metrics, 0, "\uE895", "Not checked", "app and Windows updates");
         spaceMetric = AddMetric(metrics, 1, "\uEDA2", "Not measured", "user temp / estimated");
         securityMetric = AddMetric(metrics, 2, "\uEA18", "Security review", "report-only check");
-        referenceContent = new Panel { Dock = DockStyle.Fill, Margin = Padding.Empty, BackColor = Color.White };
-        center.Controls.Add(referenceContent, 0, 2);
+        pageContent = new Panel { Dock = DockStyle.Fill, Margin = Padding.Empty, BackColor = Color.White };
+        center.Controls.Add(pageContent, 0, 2);
         progressHost = new Panel { Dock = DockStyle.Fill, Visible = false, Margin = Padding.Empty, Padding = new Padding(0, 12, 0, 0) };
         progress = new LorletorProgressBar { Dock = DockStyle.Top, Height = 5, Visible = false }; scanStatus = new Label { Dock=DockStyle.Bottom,Height=22,ForeColor=ShellMuted,AutoEllipsis=true,Font=new Font("Segoe UI",8.5F)};
         progressHost.Controls.Add(progress); progressHost.Controls.Add(scanStatus); center.Controls.Add(progressHost, 0, 3);
@@ -134,7 +134,7 @@ sealed partial class MainForm
         shell.Controls.Add(activityPanel, 2, 0);
         var timelineHeader = CreateLayout(2, 1); timelineHeader.Dock = DockStyle.Top; timelineHeader.Height = 34; timelineHeader.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F)); timelineHeader.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,70F)); timelineHeader.RowStyles.Add(new RowStyle(SizeType.Percent,100F));
         timelineHeader.Controls.Add(new Label { Text = "Recent activity", Font = new Font("Segoe UI", 9.5F, FontStyle.Bold), Dock = DockStyle.Fill, Margin = Padding.Empty }, 0, 0);
-        var viewHistory=ShellButton("View all", false);viewHistory.FlatAppearance.BorderSize=0;viewHistory.Font=new Font("Segoe UI",8F);viewHistory.Click+=(_,_)=>ShowReferencePage("History");timelineHeader.Controls.Add(viewHistory,1,0);
+        var viewHistory=ShellButton("View all", false);viewHistory.FlatAppearance.BorderSize=0;viewHistory.Font=new Font("Segoe UI",8F);viewHistory.Click+=(_,_)=>ShowPage("History");timelineHeader.Controls.Add(viewHistory,1,0);
         timeline = new ShellTaskList { Dock = DockStyle.Fill }; activityPanel.Controls.Add(timeline); activityPanel.Controls.Add(timelineHeader);
         LoadActivity(); RenderTimeline();
         InitializeSelfUpdates();
@@ -159,7 +159,7 @@ sealed partial class MainForm
             };
         }
 
-        ShowReferencePage("Overview");
+        ShowPage("Overview");
         UpdateActionButtons();
         FormClosing += ShellClosing;
         FormClosed += (_, _) =>
@@ -188,7 +188,7 @@ sealed partial class MainForm
             {
                 logBox.Dispose();
             }
-            emptyStateImage.Dispose();
+            portraitImage.Dispose();
         };
         Shown += async (_, _) =>
         {
@@ -256,16 +256,16 @@ sealed partial class MainForm
         }
         parent.Controls.Add(metric, column, 0); return title;
     }
-    private void ShowReferencePage(string page)
+    private void ShowPage(string page)
     {
         // Navigation is blocked while a care run owns the content area.
         if (activeProgress is not null) return;
         // Shared controls are detached before the page rows are disposed, or disposing the rows
         // would dispose them too.
-        referenceContent.SuspendLayout(); DetachSharedControls();
-        referenceContent.Controls.Clear();
-        foreach (var row in referenceRows) row.Dispose();
-        referenceRows.Clear(); taskStatuses.Clear();currentPage=page;
+        pageContent.SuspendLayout(); DetachSharedControls();
+        pageContent.Controls.Clear();
+        foreach (var row in pageRows) row.Dispose();
+        pageRows.Clear(); taskStatuses.Clear();currentPage=page;
         foreach(var item in navigationButtons) ((ShellNavButton)item.Value).Selected=item.Key==page;
         // Updates occupies the full middle+right work area. Showing an empty
         // companion activity column there created a confusing extra divider.
@@ -276,7 +276,7 @@ sealed partial class MainForm
         if (page == "Updates")
         {
             var grouped=CreateLayout(1,2);var actions=new Panel{Dock=DockStyle.Fill,Margin=Padding.Empty}; grouped.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100F)); grouped.RowStyles.Add(new RowStyle(SizeType.Absolute,44F)); grouped.RowStyles.Add(new RowStyle(SizeType.Percent,100F));
-            scanButton.Dock=DockStyle.Right;scanButton.Width=160*Ui.ScreenDpi/96;scanButton.Margin=new Padding(0,0,0,8);actions.Controls.Add(scanButton);actions.Controls.Add(new Label{Text="Available updates",Dock=DockStyle.Left,Width=160,Font=new Font("Segoe UI",10F,FontStyle.Bold),TextAlign=ContentAlignment.MiddleLeft});grouped.Controls.Add(actions,0,0);grouped.Controls.Add(grid,0,1);referenceContent.Controls.Add(grouped);referenceRows.Add(grouped);FitGridColumnsToContent();
+            scanButton.Dock=DockStyle.Right;scanButton.Width=160*Ui.ScreenDpi/96;scanButton.Margin=new Padding(0,0,0,8);actions.Controls.Add(scanButton);actions.Controls.Add(new Label{Text="Available updates",Dock=DockStyle.Left,Width=160,Font=new Font("Segoe UI",10F,FontStyle.Bold),TextAlign=ContentAlignment.MiddleLeft});grouped.Controls.Add(actions,0,0);grouped.Controls.Add(grid,0,1);pageContent.Controls.Add(grouped);pageRows.Add(grouped);FitGridColumnsToContent();
         }
         else if (page == "History")
         {
@@ -288,8 +288,8 @@ sealed partial class MainForm
             openLogs.Click += (_, _) => { try { Directory.CreateDirectory(Paths.LogDirectory); Process.Start(new ProcessStartInfo(Paths.LogDirectory) { UseShellExecute = true }); } catch (Exception ex) { statusLabel.Text = ex.Message; } };
             logGroup.Controls.Add(openLogs, 0, 0);
             logGroup.Controls.Add(logBox, 0, 1);
-            referenceContent.Controls.Add(logGroup);
-            referenceRows.Add(logGroup);
+            pageContent.Controls.Add(logGroup);
+            pageRows.Add(logGroup);
         }
         else
         {
@@ -298,7 +298,7 @@ sealed partial class MainForm
             // inventing a horizontal scroll path or clipping the final item.
             var list = new ShellTaskList { Dock = DockStyle.Fill, Margin = Padding.Empty };
             list.SuspendLayout();
-            referenceContent.Controls.Add(list);referenceRows.Add(list);bool overview=page=="Overview",settings=page=="Settings";
+            pageContent.Controls.Add(list);pageRows.Add(list);bool overview=page=="Overview",settings=page=="Settings";
             if(overview||settings){AddTask(list,appsCard,"\uED35","Update your installed applications");AddTask(list,windowsCard,"\uE770","Install the latest Windows updates");}
             // Overview lists only user temp; Cleanup and Settings also list the other cleanup
             // kinds.
@@ -309,12 +309,12 @@ sealed partial class MainForm
             if(settings||page=="Security"){AddTask(list,restorePointCard,"\uE777","Request a Windows restore point before care");}
             if(page=="Settings"){
                 AddSelfUpdateSettings(list);
-                var reset=ShellButton("Restore safe defaults",false);reset.Size=new Size(200,34);reset.Dock=DockStyle.None;reset.Margin=new Padding(32,20,0,0);reset.Enabled=!scanBusy;reset.Click+=(_,_)=>{ResetPreferences();ShowReferencePage("Settings");};list.Controls.Add(reset);
+                var reset=ShellButton("Restore safe defaults",false);reset.Size=new Size(200,34);reset.Dock=DockStyle.None;reset.Margin=new Padding(32,20,0,0);reset.Enabled=!scanBusy;reset.Click+=(_,_)=>{ResetPreferences();ShowPage("Settings");};list.Controls.Add(reset);
                 var clearIgnored=ShellButton("Show ignored updates again",false);clearIgnored.Size=new Size(230,34);clearIgnored.Dock=DockStyle.None;clearIgnored.Margin=new Padding(32,10,0,0);clearIgnored.Enabled=!scanBusy;clearIgnored.Click+=ClearIgnoredVersionsMenuItemClick;list.Controls.Add(clearIgnored);
             }
             list.ResumeLayout(true);
         }
-        RefreshSummary();referenceContent.ResumeLayout(true);
+        RefreshSummary();pageContent.ResumeLayout(true);
     }
     private void AddTask(FlowLayoutPanel list,DashboardActionCard option,string glyph,string description)
     {
@@ -337,7 +337,7 @@ sealed partial class MainForm
         {
             // While a care run is active, its completion handler owns the title, subtitle and
             // icon.
-            referenceTitle.Text=currentPage!="Overview"?currentPage:(scanBusy?"Checking your PC":(!scanComplete?"Let's check your PC":(updates>0||scanHadWarnings?"Your PC needs attention":"Your updates are current")));
+            pageTitle.Text=currentPage!="Overview"?currentPage:(scanBusy?"Checking your PC":(!scanComplete?"Let's check your PC":(updates>0||scanHadWarnings?"Your PC needs attention":"Your updates are current")));
             warningIcon.Text=currentPage=="Overview"&&scanComplete&&updates==0&&!scanHadWarnings?"\uE73E":"\uE7BA";warningIcon.ForeColor=currentPage=="Overview"&&scanComplete&&updates==0&&!scanHadWarnings?ShellGreen:Color.FromArgb(239,176,34);
             if(currentPage!="Overview"){warningIcon.Text=currentPage=="Updates"?"\uE895":currentPage=="Cleanup"?"\uE74D":currentPage=="Security"?"\uEA18":currentPage=="History"?"\uE81C":"\uE713";warningIcon.ForeColor=ShellGreen;}
             statusLabel.Text=currentPage=="Overview"?"Keep your PC secure, up to date, and running smoothly.":currentPage=="Updates"?(scanHadWarnings?"Some sources could not be checked. See History.":"Choose updates to include in PC Care."):currentPage=="Security"?"Report-only checks. This does not replace your antivirus.":currentPage=="Cleanup"?"Only enabled tasks will run. Cookies are optional.":currentPage=="History"?"Activity and diagnostic details from this session.":"Your preferences are saved on this PC.";
@@ -409,22 +409,22 @@ sealed partial class MainForm
     private void AttachProgressView(ProgressForm operation)
     {
         DetachSharedControls();
-        referenceContent.Controls.Clear();
-        foreach(var row in referenceRows)row.Dispose();
-        referenceRows.Clear();taskStatuses.Clear();
+        pageContent.Controls.Clear();
+        foreach(var row in pageRows)row.Dispose();
+        pageRows.Clear();taskStatuses.Clear();
         activeProgress=operation;
         // The ProgressForm is hosted as a child control instead of a separate window.
         activeProgress.TopLevel=false;activeProgress.FormBorderStyle=FormBorderStyle.None;
         activeProgress.MinimumSize=Size.Empty;activeProgress.Dock=DockStyle.Fill;
         activeProgress.LogReceived+=AppendLog;
-        activeProgress.OperationCompleted+=(string message,bool success)=>{string title=activeProgress.WasCanceled?"PC Care canceled":(success?"PC Care completed":"PC Care needs attention");AddActivity(title,message,!success);referenceTitle.Text=title;statusLabel.Text=activeProgress.WasCanceled?"Stopped. Review the log before starting again.":(success?"Your selected tasks have finished.":"Finished with issues. Review the results below.");warningIcon.Text=success?"\uE73E":activeProgress.WasCanceled?"\uE711":"\uE7BA";warningIcon.ForeColor=success?ShellGreen:Color.FromArgb(177,116,10);};
+        activeProgress.OperationCompleted+=(string message,bool success)=>{string title=activeProgress.WasCanceled?"PC Care canceled":(success?"PC Care completed":"PC Care needs attention");AddActivity(title,message,!success);pageTitle.Text=title;statusLabel.Text=activeProgress.WasCanceled?"Stopped. Review the log before starting again.":(success?"Your selected tasks have finished.":"Finished with issues. Review the results below.");warningIcon.Text=success?"\uE73E":activeProgress.WasCanceled?"\uE711":"\uE7BA";warningIcon.ForeColor=success?ShellGreen:Color.FromArgb(177,116,10);};
         // On close, the mutex is released and navigation restored, then the page is rebuilt and
         // the system scanned again.
-        activeProgress.FormClosed+=(_,_)=>{var closed=activeProgress;activeProgress=null;referenceContent.Controls.Remove(closed);closed.Dispose();ReleaseOperationMutex();foreach(var navigationButton in navigationButtons.Values)navigationButton.Enabled=true;allInOneButton.Visible=true;ShowReferencePage("Overview");if(!testMode){StartScan();MeasureTemporaryFiles();}};
+        activeProgress.FormClosed+=(_,_)=>{var closed=activeProgress;activeProgress=null;pageContent.Controls.Remove(closed);closed.Dispose();ReleaseOperationMutex();foreach(var navigationButton in navigationButtons.Values)navigationButton.Enabled=true;allInOneButton.Visible=true;ShowPage("Overview");if(!testMode){StartScan();MeasureTemporaryFiles();}};
         // Start is hidden as well as disabled, so there is no inactive button during the run.
-        allInOneButton.Enabled=false;allInOneButton.Visible=false;foreach(var navigationButton in navigationButtons.Values)navigationButton.Enabled=false;referenceTitle.Text="Taking care of your PC";statusLabel.Text="Your selected tasks are running in this window.";
+        allInOneButton.Enabled=false;allInOneButton.Visible=false;foreach(var navigationButton in navigationButtons.Values)navigationButton.Enabled=false;pageTitle.Text="Taking care of your PC";statusLabel.Text="Your selected tasks are running in this window.";
         activityPanel.Visible=true;shell.ColumnStyles[2].Width=258F*Ui.ScreenDpi/96F;
-        referenceContent.Controls.Add(activeProgress);activeProgress.Show();
+        pageContent.Controls.Add(activeProgress);activeProgress.Show();
     }
     private void DetachSharedControls()
     {

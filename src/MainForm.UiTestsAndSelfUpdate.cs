@@ -25,10 +25,10 @@ sealed partial class MainForm
                     using var shell=new MainForm(false,true);
 
                     shell.Show();Application.DoEvents();
-                    results.Add("Runtime DPI: "+Ui.ScreenDpi+"; client "+shell.ClientSize+"; content "+shell.referenceContent.Size);
+                    results.Add("Runtime DPI: "+Ui.ScreenDpi+"; client "+shell.ClientSize+"; content "+shell.pageContent.Size);
                     Check(!Descendants(shell).OfType<Button>().Any(button=>button.Text=="Customize"),"Header has no duplicate Customize action");
-                    shell.ShowReferencePage("Cleanup");Application.DoEvents();
-                    CheckTaskAlignment(shell.referenceContent,Check,"Cleanup on first navigation at startup size");
+                    shell.ShowPage("Cleanup");Application.DoEvents();
+                    CheckTaskAlignment(shell.pageContent,Check,"Cleanup on first navigation at startup size");
                     Check(!shell.cookiesCard.Checked&&!shell.recycleBinCard.Checked,"Cookies and Recycle Bin are off by default");
                     Check(!shell.autoRepairCard.Checked&&!shell.repairCard.Checked,"Windows repair requires explicit selection");
                     // Exercise grid/kind filtering without touching the system.
@@ -52,7 +52,7 @@ sealed partial class MainForm
                         shell.Size=size;
                         foreach(var page in new[]{"Overview","Updates","Cleanup","Security","History","Settings","Updates","Overview"})
                         {
-                            shell.ShowReferencePage(page);Application.DoEvents();
+                            shell.ShowPage(page);Application.DoEvents();
                             Check(!shell.grid.IsDisposed&&!shell.scanButton.IsDisposed&&!shell.logBox.IsDisposed,page+" preserves shared controls at "+size.Width);
                             Check(shell.allInOneButton.Width>=120&&shell.allInOneButton.Height>=28,"Primary action remains usable on "+page+" at "+size.Width);
                             if(page=="Updates")
@@ -62,8 +62,8 @@ sealed partial class MainForm
                                 // width, so no horizontal scroll is needed.
                                 Check(visibleWidth<=shell.grid.ClientSize.Width,"Update columns fit at "+size.Width+" viewport="+shell.grid.ClientSize.Width+" columns="+string.Join(",",shell.grid.Columns.Cast<DataGridViewColumn>().Select(c=>c.Width)));
                             }
-                            CheckTaskAlignment(shell.referenceContent,Check,page+" at "+size.Width);
-                            foreach(var row in Descendants(shell.referenceContent).OfType<ShellTaskRow>())
+                            CheckTaskAlignment(shell.pageContent,Check,page+" at "+size.Width);
+                            foreach(var row in Descendants(shell.pageContent).OfType<ShellTaskRow>())
                                 {
                                     Check(row.Switch.Right<=row.ClientSize.Width&&row.Switch.Bottom<=row.ClientSize.Height,"Toggle fits in "+page+" at "+size.Width);
                                     Check(!row.Status.Bounds.IntersectsWith(row.Switch.Bounds),"Status and toggle do not overlap in "+page);
@@ -75,21 +75,21 @@ sealed partial class MainForm
                                 }
                         }
                     }
-                    shell.ShowReferencePage("Cleanup");
+                    shell.ShowPage("Cleanup");
                     foreach(var size in new[]{new Size(1080,620),new Size(1536,720),new Size(1600,820),new Size(1280,720)})
                     {
                         shell.Size=size;Application.DoEvents();
-                        CheckTaskAlignment(shell.referenceContent,Check,"Cleanup resized to "+size.Width);
+                        CheckTaskAlignment(shell.pageContent,Check,"Cleanup resized to "+size.Width);
                     }
                     shell.navigationButtons["Settings"].PerformClick();
                     Application.DoEvents();
-                    var scrollable=(ScrollableControl)Descendants(shell.referenceContent).OfType<ShellTaskRow>().First().Parent!;
+                    var scrollable=(ScrollableControl)Descendants(shell.pageContent).OfType<ShellTaskRow>().First().Parent!;
                     scrollable.ScrollControlIntoView(scrollable.Controls[scrollable.Controls.Count-1]);
                     Application.DoEvents();
-                    CheckTaskAlignment(shell.referenceContent,Check,"Settings scrolled to the final action");
+                    CheckTaskAlignment(shell.pageContent,Check,"Settings scrolled to the final action");
                     Check(scrollable.Controls[scrollable.Controls.Count-1].Bottom<=scrollable.ClientSize.Height,"Last Settings action is reachable by scrolling");
                     // Settings must show one row per registered option.
-                    Check(shell.currentPage=="Settings" && Descendants(shell.referenceContent).OfType<ShellTaskRow>().Count()==shell.options.Count,"Settings navigation exposes every task, including optional repair");
+                    Check(shell.currentPage=="Settings" && Descendants(shell.pageContent).OfType<ShellTaskRow>().Count()==shell.options.Count,"Settings navigation exposes every task, including optional repair");
                     // Three buttons: safe defaults, ignored updates, and the version check from
                     // AddSelfUpdateSettings.
                     Check(scrollable.Controls.OfType<Button>().Count()==3,"Settings retains safe defaults, ignored-update controls and the Lorletor version check");
@@ -99,13 +99,13 @@ sealed partial class MainForm
                     // no partial selection may be confused with completion.
                     shell.SetBusy(true,"Test scan");
                     Check(!shell.allInOneButton.Enabled&&!shell.scanButton.Enabled&&!shell.grid.Enabled,"Busy scan blocks conflicting actions");
-                    Check(Descendants(shell.referenceContent).OfType<ToggleSwitch>().All(t=>!t.Enabled),"Task switches disabled during scan");
-                    shell.ShowReferencePage("Overview");
+                    Check(Descendants(shell.pageContent).OfType<ToggleSwitch>().All(t=>!t.Enabled),"Task switches disabled during scan");
+                    shell.ShowPage("Overview");
                     // Reapplying the card must not re-enable toggles while a
                     // network scan is still in progress.
-                    Check(Descendants(shell.referenceContent).OfType<ToggleSwitch>().All(t=>!t.Enabled),"Navigation cannot bypass busy state");
+                    Check(Descendants(shell.pageContent).OfType<ToggleSwitch>().All(t=>!t.Enabled),"Navigation cannot bypass busy state");
                     shell.SetBusy(false,"Ready");Application.DoEvents();
-                    CheckTaskAlignment(shell.referenceContent,Check,"Overview after busy progress is hidden");
+                    CheckTaskAlignment(shell.pageContent,Check,"Overview after busy progress is hidden");
                     Check(shell.allInOneButton.Enabled,"Start re-enabled after scan");
                     // With every card off and no selected update rows, the task count must be 0.
                     foreach(var option in shell.options.Values)option.Checked=false;
@@ -177,7 +177,7 @@ sealed partial class MainForm
                 progress.CompleteForTest(result,check);
                 Application.DoEvents();
                 check(!shell.statusLabel.Text.Contains("running"),"Completion clears the running subtitle: "+result);
-                check(shell.referenceTitle.Text==(result=="success"?"PC Care completed":result=="cancel"?"PC Care canceled":"PC Care needs attention"),"Shell reflects actual outcome: "+result);
+                check(shell.pageTitle.Text==(result=="success"?"PC Care completed":result=="cancel"?"PC Care canceled":"PC Care needs attention"),"Shell reflects actual outcome: "+result);
                 progress.Close();Application.DoEvents();
                 check(shell.activeProgress is null&&shell.allInOneButton.Visible&&shell.navigationButtons.Values.All(button=>button.Enabled),"Back to overview restores navigation without launching another operation");
                 shell.Close();

@@ -18,9 +18,9 @@ sealed partial class MainForm : Form
     static readonly Color ShellInk = Color.FromArgb(18, 29, 38);
     static readonly Color ShellMuted = Color.FromArgb(100, 110, 120);
 
-    Panel referenceContent;
-    Label referenceTitle;
-    readonly List<Control> referenceRows = [];
+    Panel pageContent;
+    Label pageTitle;
+    readonly List<Control> pageRows = [];
     /// <summary>
     /// Every item from the last scan, including hidden kinds and ignored versions; category filters
     /// are rebuilt from this list, not from the grid.
@@ -52,7 +52,7 @@ sealed partial class MainForm : Form
     readonly ContextMenuStrip updateContextMenu;
     readonly ToolStripMenuItem ignoreVersionMenuItem;
     readonly ToolStripMenuItem clearIgnoredVersionsMenuItem;
-    readonly Image emptyStateImage;
+    readonly Image portraitImage;
     UpdateItem contextMenuItem;
     int ignoredVersionsHidden;
     /// <summary>
@@ -204,17 +204,17 @@ sealed partial class MainForm : Form
             SetColumnWidth("Update", 66);
             int kind = PreferredColumnWidth("Kind", 80, 104);
             int current = PreferredColumnWidth("Current", 96, 132);
-            int available_ = PreferredColumnWidth("Available", 104, 142);
+            int availableColumn = PreferredColumnWidth("Available", 104, 142);
             int source = PreferredColumnWidth("Source", 110, 150);
             int status = PreferredColumnWidth("Status", 104, 142);
 
             // Small screens cannot always fit the ideal package metadata.
             // Reduce metadata down to a comfortable minimum first.
-            int[] widths = { kind, current, available_, source, status };
+            int[] widths = { kind, current, availableColumn, source, status };
             int[] minimums = { 80, 96, 104, 110, 104 };
             // 180 is the Name floor. Example: with widths 66+104+132+142+150+142 and 736 pixels
             // available, overflow = 736+180-736 = 180.
-            int overflow = 66 + kind + current + available_ + source + status + 180 - available;
+            int overflow = 66 + kind + current + availableColumn + source + status + 180 - available;
             // Each pass takes one pixel from every column still above its minimum, so the cut is
             // spread evenly rather than all taken from the first column.
             while (overflow > 0)
@@ -239,18 +239,18 @@ sealed partial class MainForm : Form
 
             kind = widths[0];
             current = widths[1];
-            available_ = widths[2];
+            availableColumn = widths[2];
             source = widths[3];
             status = widths[4];
 
             SetColumnWidth("Kind", kind);
             SetColumnWidth("Current", current);
-            SetColumnWidth("Available", available_);
+            SetColumnWidth("Available", availableColumn);
             SetColumnWidth("Source", source);
             SetColumnWidth("Status", status);
 
             // Name owns whatever remains, leaving Select/Update always visible.
-            int nonName = 66 + kind + current + available_ + source + status;
+            int nonName = 66 + kind + current + availableColumn + source + status;
             // This is set on every fit as well as once, because SetColumnWidth never goes below
             // MinimumWidth.
             grid.Columns["Name"].MinimumWidth = 180;
@@ -847,7 +847,7 @@ sealed partial class MainForm : Form
         grid.Enabled = !busy;
         // Task rows on the current page are disabled too; AddTask also reads scanBusy, so pages
         // built during a scan stay disabled.
-        foreach (object child in referenceContent.Controls)
+        foreach (object child in pageContent.Controls)
         {
             if (child is FlowLayoutPanel panel)
             {

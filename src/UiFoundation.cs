@@ -339,13 +339,13 @@ internal static class Ui
     }
 
     /// <summary>Secondary action in the warm palette, such as "Safe Default".</summary>
-    public static void StyleFetchButton(Button button) => StyleButton(button, ButtonCream, Ink);
+    public static void StyleWarmButton(Button button) => StyleButton(button, ButtonCream, Ink);
 
     /// <summary>Neutral action, such as Cancel or Close.</summary>
     public static void StyleSecondaryButton(Button button) => StyleButton(button, Color.White, AccentDark);
 
     /// <summary>The window's main action, such as "Start Care".</summary>
-    public static void StyleUpdateButton(Button button) => StyleButton(button, ButtonGo, Color.White);
+    public static void StylePrimaryButton(Button button) => StyleButton(button, ButtonGo, Color.White);
 
     private static void StyleButton(Button button, Color back, Color fore)
     {

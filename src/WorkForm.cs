@@ -82,7 +82,7 @@ internal abstract class WorkForm : Form
 
         Actions = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Margin = new Padding(22, 10, 22, 10), BackColor = Ui.Surface };
         Root.Controls.Add(Actions, 0, 3);
-        CloseButton = AddAction("Close", Ui.StyleUpdateButton);
+        CloseButton = AddAction("Close", Ui.StylePrimaryButton);
         CloseButton.Visible = false;
         CloseButton.Click += (_, _) => Close();
         StopButton = AddAction("Cancel", Ui.StyleSecondaryButton);

@@ -33,7 +33,7 @@ public class DashboardTests
         var box = new Sandbox("dashboard-scan").Enter();
         using MainForm shell = OpenDashboard();
         Assert.Equal(5, Rows(shell).Count);
-        Sandbox.Call(shell, "ShowReferencePage", "History");
+        Sandbox.Call(shell, "ShowPage", "History");
         Assert.Contains("winget found 2 app update(s).", Sandbox.Field<LorletorLogBox>(shell, "logBox").Text);
 
         Card(shell, "appsCard").Checked = false;
@@ -76,7 +76,7 @@ public class DashboardTests
         ProgressForm progress = Sandbox.Field<ProgressForm>(shell, "activeProgress");
         Sandbox.Wait(() => progress.IsFinished, "PC Care");
 
-        Assert.Equal("PC Care completed", Sandbox.Field<Label>(shell, "referenceTitle").Text);
+        Assert.Equal("PC Care completed", Sandbox.Field<Label>(shell, "pageTitle").Text);
         Assert.Contains("PC Care completed", File.ReadAllText(Path.Combine(box.AppData, "activity.json")));
         Assert.Equal(new[] { "4.10.0", "1.9" }, box.State("winget-packages.tsv").Where(row => !row.Contains("Fabrikam")).Select(row => row.Split('\t')[2]));
         Assert.Equal(new[] { "1", "0", "0" }, box.State("windows-updates.tsv").Select(row => row.Split('\t')[4]));
@@ -105,8 +105,8 @@ public class DashboardTests
         Assert.False(Card(second, "driversCard").Checked);
         Assert.Equal(2, Sandbox.Field<List<ActivityEntry>>(second, "activity").Count(entry => entry.Title == "Update check completed"));
 
-        Sandbox.Call(second, "ShowReferencePage", "Settings");
-        Control settings = Sandbox.Field<Panel>(second, "referenceContent").Controls[0];
+        Sandbox.Call(second, "ShowPage", "Settings");
+        Control settings = Sandbox.Field<Panel>(second, "pageContent").Controls[0];
         Assert.Equal("Update service is not configured for this build.", Sandbox.Field<Label>(second, "selfUpdateStatus").Text);
         Assert.False(settings.Controls.OfType<Button>().Single(button => button.Text == "Check Lorletor version").Enabled);
         settings.Controls.OfType<CheckBox>().Single(box => box.Text == "Automatically update Lorletor").Checked = false;
@@ -131,7 +131,7 @@ public class DashboardTests
             MainForm? shell = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
             if (shell is null || Sandbox.Field<ProgressForm>(shell, "activeProgress") is not { IsFinished: true }) return;
             look.Stop();
-            title = Sandbox.Field<Label>(shell, "referenceTitle").Text;
+            title = Sandbox.Field<Label>(shell, "pageTitle").Text;
             shell.Close();
         };
         look.Start();
