@@ -663,7 +663,7 @@ namespace SmartUpdater
             // click that arrives in any other state still cannot start with an empty set.
             if (!Options.HasAnySelected())
             {
-                MessageBox.Show(this, "Choose at least one Lorletor Care task before starting.", "Lorletor's PC Care Suite", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(this, "Choose at least one Lorletor Care task before starting.", AppBrand.Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
 

@@ -10,7 +10,7 @@ sealed partial class MainForm
     /// </summary>
     public MainForm() : this(true, false) { }
     readonly List<UpdateItem> currentItems = [];
-    readonly Dictionary<string, Button> navigationButtons = [];
+    readonly Dictionary<string, ShellNavButton> navigationButtons = [];
     readonly Dictionary<string, DashboardActionCard> options = [];
     readonly List<ActivityEntry> activity = [];
     readonly Dictionary<DashboardActionCard, Label> taskStatuses = [];
@@ -19,7 +19,7 @@ sealed partial class MainForm
     internal MainForm(bool scanOnOpen, bool testing)
     {
         testMode = testing; autoScan = scanOnOpen;
-        Text = "Lorletor's PC Care Suite"; Icon = AppIcons.Get();
+        Text = AppBrand.Name; Icon = AppIcons.Get();
         AutoScaleDimensions = new SizeF(96F, 96F); AutoScaleMode = AutoScaleMode.Dpi;
         Font = new Font("Segoe UI", 9.5F); BackColor = Color.White; ForeColor = ShellInk;
         StartPosition = FormStartPosition.CenterScreen; MinimumSize = new Size(1080, 620); ClientSize = new Size(1520, 680);
@@ -266,7 +266,7 @@ sealed partial class MainForm
         pageContent.Controls.Clear();
         foreach (var row in pageRows) row.Dispose();
         pageRows.Clear(); taskStatuses.Clear();currentPage=page;
-        foreach(var item in navigationButtons) ((ShellNavButton)item.Value).Selected=item.Key==page;
+        foreach(var item in navigationButtons) item.Value.Selected=item.Key==page;
         // Updates occupies the full middle+right work area. Showing an empty
         // companion activity column there created a confusing extra divider.
         activityPanel.Visible=page!="Updates";

@@ -39,10 +39,10 @@ sealed partial class MainForm
                     shell.scanComplete=true;
                     // The row is unticked through the grid, then the category is toggled off and
                     // on, to check that the choice survives a rebuild.
-                    shell.grid.Rows[0].Cells["Update"].Value=false;
+                    shell.grid.Rows[0].Cells[SelectColumnName].Value=false;
                     shell.appsCard.Checked=false;
                     shell.appsCard.Checked=true;
-                    Check(!app.Selected&&!Convert.ToBoolean(shell.grid.Rows[0].Cells["Update"].Value),"Unselected updates remain unselected after category changes");
+                    Check(!app.Selected&&!Convert.ToBoolean(shell.grid.Rows[0].Cells[SelectColumnName].Value),"Unselected updates remain unselected after category changes");
                     Check(shell.GetSelectedUpdates().Count==1,"Start plan contains only selected update rows");
 
                     // 1080x620 is the window's MinimumSize; every page is checked at each size,

@@ -201,7 +201,7 @@ sealed partial class MainForm : Form
         grid.SuspendLayout();
         try
         {
-            SetColumnWidth("Update", 66);
+            SetColumnWidth(SelectColumnName, 66);
             int kind = PreferredColumnWidth("Kind", 80, 104);
             int current = PreferredColumnWidth("Current", 96, 132);
             int availableColumn = PreferredColumnWidth("Available", 104, 142);
@@ -605,7 +605,7 @@ sealed partial class MainForm : Form
         // A null or empty IgnoreKey cannot be stored, since it would match nothing stable.
         if (string.IsNullOrEmpty(item.IgnoreKey))
         {
-            MessageBox.Show(this, "Lorletor cannot ignore this item because it does not have a stable version key.", "Lorletor's PC Care Suite", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(this, "Lorletor cannot ignore this item because it does not have a stable version key.", AppBrand.Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
 
@@ -851,7 +851,7 @@ sealed partial class MainForm : Form
         {
             if (child is FlowLayoutPanel panel)
             {
-                foreach (object item in panel.Controls) ((Control)item).Enabled = !busy;
+                foreach (Control item in panel.Controls) item.Enabled = !busy;
             }
         }
         // Start is enabled above without checking; UpdateActionButtons then applies the real task

@@ -11,7 +11,7 @@ internal static class Paths
         {
             string path = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "IxlaNo");
+                AppBrand.DataFolderName);
             Directory.CreateDirectory(path);
             return path;
         }

@@ -101,7 +101,7 @@ namespace SmartUpdater
             {
                 if (!createdNew)
                 {
-                    MessageBox.Show("Lorletor's PC Care Suite is already open.", "Lorletor's PC Care Suite", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show("Lorletor's PC Care Suite is already open.", AppBrand.Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     // Each mode has its own "already running" exit code: 6 GUI, 7 install, 8
                     // repair, 9 Care, 10 One Click. 1 is a start failure and 2 is a missing
                     // selection argument.
@@ -114,7 +114,7 @@ namespace SmartUpdater
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show("Lorletor's PC Care Suite could not start: " + ex.Message, "Lorletor's PC Care Suite", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show("Lorletor's PC Care Suite could not start: " + ex.Message, AppBrand.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return 1;
                 }
                 // Keeps the mutex reachable until Application.Run has returned, so the
@@ -136,7 +136,7 @@ namespace SmartUpdater
             // another install is running.
             if (args.Length < 2)
             {
-                MessageBox.Show("No update selection file was provided.", "Lorletor's PC Care Suite", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("No update selection file was provided.", AppBrand.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return 2;
             }
 
@@ -145,7 +145,7 @@ namespace SmartUpdater
             {
                 if (!createdNew)
                 {
-                    MessageBox.Show("Another Lorletor's PC Care Suite install is already running.", "Lorletor's PC Care Suite", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show("Another Lorletor's PC Care Suite install is already running.", AppBrand.Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return 7;
                 }
 
@@ -166,7 +166,7 @@ namespace SmartUpdater
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show("Could not open the selected update list: " + ex.Message, "Lorletor's PC Care Suite", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show("Could not open the selected update list: " + ex.Message, AppBrand.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return 1;
                 }
                 finally
@@ -204,7 +204,7 @@ namespace SmartUpdater
             {
                 if (!createdNew)
                 {
-                    MessageBox.Show("Windows Update repair is already running.", "Lorletor's PC Care Suite", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show("Windows Update repair is already running.", AppBrand.Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return 8;
                 }
 
@@ -217,7 +217,7 @@ namespace SmartUpdater
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show("Windows Update repair could not start: " + ex.Message, "Lorletor's PC Care Suite", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show("Windows Update repair could not start: " + ex.Message, AppBrand.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return 1;
                 }
                 finally
@@ -240,7 +240,7 @@ namespace SmartUpdater
             {
                 if (!createdNew)
                 {
-                    MessageBox.Show("Lorletor Care is already running.", "Lorletor's PC Care Suite", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show("Lorletor Care is already running.", AppBrand.Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return 9;
                 }
 
@@ -275,7 +275,7 @@ namespace SmartUpdater
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show("Lorletor Care could not start: " + ex.Message, "Lorletor's PC Care Suite", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show("Lorletor Care could not start: " + ex.Message, AppBrand.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return 1;
                 }
                 finally
@@ -298,7 +298,7 @@ namespace SmartUpdater
             {
                 if (!createdNew)
                 {
-                    MessageBox.Show("One Click Wonder is already running.", "Lorletor's PC Care Suite", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show("One Click Wonder is already running.", AppBrand.Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return 10;
                 }
 
@@ -338,7 +338,7 @@ namespace SmartUpdater
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show("One Click Wonder could not start: " + ex.Message, "Lorletor's PC Care Suite", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show("One Click Wonder could not start: " + ex.Message, AppBrand.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return 1;
                 }
                 finally
