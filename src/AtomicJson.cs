@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace SmartUpdater;
 
 // Serialize through a same-directory temp file. A reader always sees either the old
-// or new policy, never a partial write.
+// or new file, never a partial write.
 internal static class AtomicJson
 {
     public static void Write<T>(string path, T value)

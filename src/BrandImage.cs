@@ -5,7 +5,7 @@ using System.Reflection;
 namespace SmartUpdater;
 
 /// <summary>
-/// Carica il ritratto ufficiale del lorletor incluso nell’app.
+/// Loads the official Lorletor portrait embedded in the app.
 /// </summary>
 internal static class BrandImage
 {
